@@ -119,30 +119,19 @@ namespace SyveRen.Platforms.Android
                 {
                     if (root.TryGetProperty("params", out var paramsData))
                     {
-                        if (paramsData.ValueKind == JsonValueKind.String)
+                        var packageParams = GetParamsArray(root);
+                        if (packageParams.Length > 0)
                         {
-                            var paramsJson = paramsData.GetString() ?? "";
-                            using var paramsDoc = JsonDocument.Parse(paramsJson);
+                            var packageJson = packageParams[0];
 
-                            if (paramsDoc.RootElement.ValueKind == JsonValueKind.Array &&
-                                paramsDoc.RootElement.GetArrayLength() > 0)
-                            {
-                                var packageElement = paramsDoc.RootElement[0];
-                                var packageJson = packageElement.GetString() ?? "";
-
-                                var package = JsonSerializer.Deserialize<cPeltetorBrowserContent>(packageJson, new JsonSerializerOptions());
-                                result = package != null
-                                    ? await ProcessPackage(package)
-                                    : new { error = "Invalid package deserialization" };
-                            }
-                            else
-                            {
-                                result = new { error = "Invalid package array format" };
-                            }
+                            var package = JsonSerializer.Deserialize<cPeltetorBrowserContent>(packageJson, new JsonSerializerOptions());
+                            result = package != null
+                                ? await ProcessPackage(package)
+                                : new { error = "Invalid package deserialization" };
                         }
                         else
                         {
-                            result = new { error = "Expected string params for ProcessPackage" };
+                            result = new { error = "Invalid package array format" };
                         }
                     }
                     else

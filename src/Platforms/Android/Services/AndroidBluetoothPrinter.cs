@@ -327,6 +327,8 @@ namespace SyveRen.Platforms.Android.Services
                                     if (bitmap == null)
                                         continue;
 
+                                    // A new bitmap is transparent; PdfRenderer draws only the page's content
+                                    bitmap.EraseColor(global::Android.Graphics.Color.White);
                                     page.Render(bitmap, null, null, PdfRenderMode.ForDisplay);
                                     bitmaps.Add(bitmap);
                                 }

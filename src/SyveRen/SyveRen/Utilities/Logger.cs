@@ -96,6 +96,11 @@ namespace SyveRen.Utilities
         public static void Error(string message) => Log(message, LogLevel.Error);
 
         /// <summary>
+        /// Logs an error message with its exception.
+        /// </summary>
+        public static void Error(string message, Exception ex) => Log($"{message}: {ex.Message}", LogLevel.Error);
+
+        /// <summary>
         /// Gets the contents of the log file.
         /// </summary>
         public static string GetLogs()
