@@ -134,6 +134,9 @@ public partial class PrinterManagementPage : ContentPage
                 keyboard: Keyboard.Numeric
             );
 
+            if (portStr == null)
+                return;
+
             printer.Address = ip;
             if (int.TryParse(portStr, out int port))
             {
