@@ -91,7 +91,7 @@ namespace Android.OS
 {
     public class Bundle : Java.Lang.Object { }
 
-    public enum BuildVersionCodes { R = 30, S = 31, UpsideDownCake = 34 }
+    public enum BuildVersionCodes { UpsideDownCake = 34 }
 
     public static class Build
     {
@@ -152,12 +152,11 @@ namespace Android.Views
     public enum WindowManagerFlags { Fullscreen = 0x400 }
 
     [Flags]
-    public enum SoftInput { StateAlwaysHidden = 3, AdjustResize = 0x10 }
+    public enum SoftInput { StateAlwaysHidden = 3 }
 
     [Flags]
     public enum SystemUiFlags
     {
-        LowProfile = 1,
         HideNavigation = 2,
         Fullscreen = 4,
         LayoutStable = 0x100,
@@ -170,7 +169,7 @@ namespace Android.Views
     [Flags]
     public enum StatusBarVisibility { Visible = 0 }
 
-    public enum WindowInsetsControllerBehavior { Default = 1, ShowTransientBarsBySwipe = 2 }
+    public enum WindowInsetsControllerBehavior { ShowTransientBarsBySwipe = 2 }
 
     public class WindowInsets
     {

@@ -103,7 +103,7 @@ namespace Android.Graphics
 
 namespace Android.Graphics.Pdf
 {
-    public enum PdfRenderMode { ForDisplay = 1, ForPrint = 2 }
+    public enum PdfRenderMode { ForDisplay = 1 }
 
     public sealed class PdfRenderer : Java.Lang.Object
     {

@@ -28,7 +28,7 @@ namespace Android.Net
 
 namespace Android.Net.Http
 {
-    public enum SslErrorType { Notyetvalid = 0, Expired = 1, Idmismatch = 2, Untrusted = 3, DateInvalid = 4, Invalid = 5 }
+    public enum SslErrorType { Idmismatch = 2, Untrusted = 3 }
 
     public class SslError : Java.Lang.Object
     {

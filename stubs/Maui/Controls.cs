@@ -24,8 +24,6 @@ namespace Microsoft.Maui.Controls
     public class View : VisualElement, IView
     {
         public IList<TapGestureRecognizer> GestureRecognizers { get; } = new List<TapGestureRecognizer>();
-
-        public object? BindingContext { get; set; }
     }
 
     public class TapGestureRecognizer
@@ -147,13 +145,7 @@ namespace Microsoft.Maui.Controls
 
     public class SelectionChangedEventArgs : EventArgs
     {
-        internal SelectionChangedEventArgs(object? previous, object? current)
-        {
-            PreviousSelection = previous == null ? Array.Empty<object>() : new[] { previous };
-            CurrentSelection = current == null ? Array.Empty<object>() : new[] { current };
-        }
-
-        public IReadOnlyList<object> PreviousSelection { get; }
+        internal SelectionChangedEventArgs(object current) => CurrentSelection = new[] { current };
 
         public IReadOnlyList<object> CurrentSelection { get; }
     }
@@ -203,9 +195,8 @@ namespace Microsoft.Maui.Controls
         {
             if (SelectionMode == SelectionMode.None || Equals(item, SelectedItem))
                 return;
-            var previous = SelectedItem;
             SelectedItem = item;
-            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(previous, item));
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(item));
         }
     }
 

@@ -134,15 +134,13 @@ namespace StandIn
         }
 
         // Starts the installed app as Android does: its Application, then the activity marked MainLauncher.
-        // A run still going is ended first.
+        // A run still going is ended first; its dialogs are gone, unanswered.
         public static void Launch()
         {
             var app = _app ?? throw new InvalidOperationException("No app is installed");
             Application.Current?.Quit();
             lock (Sync)
             {
-                foreach (var dialog in Dialogs)
-                    dialog.Result.TrySetResult(null);
                 Dialogs.Clear();
                 ShownToasts.Clear();
                 Console.Clear();

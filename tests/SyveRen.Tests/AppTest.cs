@@ -47,6 +47,13 @@ public abstract class AppTest : IDisposable
 
     protected static void Launch() => Phone.Launch();
 
+    protected static void OpenManagePrinters()
+    {
+        Launch();
+        See("── SettingsPage");
+        Phone.Tap("ManagePrintersButton");
+    }
+
     protected static void Until(Func<bool> condition, string what, int seconds = 15)
     {
         var end = DateTime.Now.AddSeconds(seconds);

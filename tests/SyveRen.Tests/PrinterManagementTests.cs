@@ -6,13 +6,6 @@ namespace SyveRen.Tests;
 
 public class PrinterManagementTests : AppTest
 {
-    private static void OpenManagePrinters()
-    {
-        Launch();
-        See("── SettingsPage");
-        Phone.Tap("ManagePrintersButton");
-    }
-
     [Fact]
     public void ListsSavedPrintersWithTheirDisplayInfo()
     {

@@ -72,13 +72,6 @@ public class PrintingTests : AppTest
         Assert.Equal("result false 2", ConsoleLine("result"));
     }
 
-    private static void OpenManagePrinters()
-    {
-        Launch();
-        See("── SettingsPage");
-        Phone.Tap("ManagePrintersButton");
-    }
-
     [Fact]
     public void TestPageFromManagePrintersReachesPrinterWithQrCode()
     {
