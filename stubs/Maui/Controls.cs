@@ -251,7 +251,7 @@ namespace Microsoft.Maui.Controls
     {
         private Page? _page;
 
-        public Window() => Navigation = new ModalNavigation(this);
+        private Window() => Navigation = new ModalNavigation(this);
 
         public Window(Page page) : this() => _page = page;
 
