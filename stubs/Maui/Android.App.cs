@@ -127,15 +127,14 @@ namespace Android.App
     {
         public Views.Window? Window { get; } = new();
 
-        internal bool IsFinished { get; private set; }
-
         protected virtual void OnCreate(Bundle? savedInstanceState) { }
 
         protected virtual void OnResume() { }
 
         public virtual void OnWindowFocusChanged(bool hasFocus) { }
 
-        public void FinishAndRemoveTask() => IsFinished = true;
+        // The stand-in keeps no task list; the app ends its process next.
+        public void FinishAndRemoveTask() { }
 
         public void RunOnUiThread(Action action) => action();
 

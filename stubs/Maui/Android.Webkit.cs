@@ -74,12 +74,11 @@ namespace Android.Webkit
 
         public bool DisplayZoomControls { get; set; } = true;
 
-        internal bool SupportZoom { get; private set; } = true;
-
         public string? UserAgentString { get; set; } =
             "Mozilla/5.0 (Linux; Android 14; wv) AppleWebKit/537.36 (KHTML, like Gecko) Version/4.0 Mobile Safari/537.36";
 
-        public void SetSupportZoom(bool support) => SupportZoom = support;
+        // Zoom is a gesture, which the stand-in has none of.
+        public void SetSupportZoom(bool support) { }
     }
 
     public interface IWebResourceRequest

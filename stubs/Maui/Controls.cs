@@ -251,9 +251,11 @@ namespace Microsoft.Maui.Controls
     {
         private Page? _page;
 
-        private Window() => Navigation = new ModalNavigation(this);
-
-        public Window(Page page) : this() => _page = page;
+        public Window(Page page)
+        {
+            _page = page;
+            Navigation = new ModalNavigation(this);
+        }
 
         // Setting the page shows it in place of the one shown.
         public Page? Page

@@ -178,12 +178,9 @@ public sealed class WebServer : IDisposable
                         + (location == null ? "" : $"Location: {location}\r\n") + "\r\n";
                     await stream.WriteAsync(Encoding.ASCII.GetBytes(head).Concat(bytes).ToArray());
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException or System.Security.Authentication.AuthenticationException)
                 {
                     // The client refused the connection, as over an untrusted certificate.
-                }
-                catch (System.Security.Authentication.AuthenticationException)
-                {
                 }
             }
         });
