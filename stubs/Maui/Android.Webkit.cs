@@ -48,7 +48,7 @@ namespace Android.Webkit
 {
     public enum CacheModes { Default = -1, NoCache = 2 }
 
-    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8 }
+    public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8, FailedSslHandshake = -11 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class JavascriptInterfaceAttribute : Attribute { }
@@ -144,9 +144,7 @@ namespace Android.Webkit
     public class WebView : Java.Lang.Object
     {
         private readonly Dictionary<string, Java.Lang.Object> _interfaces = new();
-        private readonly HttpClient _http;
         private readonly HttpClient _httpAnyCertificate;
-        private SslPolicyErrors _sslErrors;
         private WebViewClient _client = new();
         private Page _page;
         private int _navigation;
@@ -154,7 +152,6 @@ namespace Android.Webkit
 
         public WebView()
         {
-            _http = Client(errors => (_sslErrors = errors) == SslPolicyErrors.None);
             _httpAnyCertificate = Client(_ => true);
             _page = new Page(this, "");
         }
@@ -231,17 +228,20 @@ namespace Android.Webkit
             {
                 var request = new WebResourceRequest(url);
                 client.ShouldInterceptRequest(this, request);
+                // This request's own client, so that the certificate errors it records are this request's.
+                var certificateErrors = SslPolicyErrors.None;
+                using var http = Client(errors => (certificateErrors = errors) == SslPolicyErrors.None);
                 HttpResponseMessage response;
                 try
                 {
                     try
                     {
-                        response = await Send(_http, request);
+                        response = await Send(http, request);
                     }
-                    catch (HttpRequestException e) when (e.InnerException is AuthenticationException)
+                    catch (HttpRequestException e) when (e.InnerException is AuthenticationException && certificateErrors != SslPolicyErrors.None)
                     {
                         var handler = new SslErrorHandler();
-                        var type = _sslErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)
+                        var type = certificateErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)
                             ? Net.Http.SslErrorType.Idmismatch : Net.Http.SslErrorType.Untrusted;
                         client.OnReceivedSslError(this, handler, new Net.Http.SslError(type, url));
                         if (!handler.Proceeded)
@@ -253,6 +253,7 @@ namespace Android.Webkit
                 {
                     var code = e is TaskCanceledException ? ClientError.Timeout
                         : (e.InnerException as SocketException)?.SocketErrorCode == SocketError.HostNotFound ? ClientError.HostLookup
+                        : e is HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError } ? ClientError.FailedSslHandshake
                         : ClientError.Connect;
                     client.OnReceivedError(this, request, new WebResourceError(code, e.Message));
                     Commit(url, "", navigation);

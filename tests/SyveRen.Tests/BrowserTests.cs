@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Maui.Storage;
 using StandIn;
 using Xunit;
@@ -46,10 +48,14 @@ public class BrowserTests : AppTest
         Assert.Null(Phone.Dialog);
     }
 
-    [Fact]
-    public void LoadFailureShowsWhitePageThenAlertThatOpensSettings()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void LoadFailureShowsWhitePageThenAlertThatOpensSettings(bool httpsToPlainHttpServer)
     {
-        var url = $"http://127.0.0.1:{PrinterListener.FreePort()}/";
+        var url = httpsToPlainHttpServer
+            ? $"https://127.0.0.1:{PlainHttpServer()}/shop"
+            : $"http://127.0.0.1:{PrinterListener.FreePort()}/";
         Preferences.Set("AppLanguage", "en");
         Preferences.Set("LastUrl", url);
         Launch();
@@ -58,5 +64,19 @@ public class BrowserTests : AppTest
         Assert.DoesNotContain("LoadingText", Phone.Screen());
         Answer($"URL: {url}", "Open Settings");
         See("── SettingsPage");
+    }
+
+    // A plain-HTTP server that answers whatever it is sent, a TLS handshake too, with 400 Bad Request.
+    private int PlainHttpServer()
+    {
+        var listener = Own(new TcpListener(IPAddress.Loopback, 0));
+        listener.Start();
+        Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            _ = await client.GetStream().ReadAsync(new byte[4096]);
+            await client.GetStream().WriteAsync("HTTP/1.0 400 Bad Request\r\n\r\n"u8.ToArray());
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
