@@ -16,10 +16,6 @@ public partial class MainPage : ContentPage
         _currentLanguage = Preferences.Get("AppLanguage", "pt");
         UpdateLoadingText();
         Logger.Info("MainPage constructor");
-
-        // Subscribe to navigation events
-        WebViewNavigationEvents.LoadingHidden += OnLoadingHidden;
-        WebViewNavigationEvents.NavigationError += OnNavigationError;
     }
 
     private void UpdateLoadingText()
@@ -35,6 +31,10 @@ public partial class MainPage : ContentPage
     {
         base.OnAppearing();
         Logger.Info("MainPage OnAppearing");
+
+        // Subscribe to navigation events
+        WebViewNavigationEvents.LoadingHidden += OnLoadingHidden;
+        WebViewNavigationEvents.NavigationError += OnNavigationError;
 
         _currentLanguage = Preferences.Get("AppLanguage", "pt");
         UpdateLoadingText();

@@ -66,6 +66,25 @@ public class BrowserTests : AppTest
         See("── SettingsPage");
     }
 
+    [Fact]
+    public void LoadFailureAfterSettingsWereCancelledStillShowsAlert()
+    {
+        var release = new ManualResetEventSlim();
+        var failing = $"http://127.0.0.1:{PrinterListener.FreePort()}/";
+        var server = Own(new WebServer(_ => release.Wait(TimeSpan.FromSeconds(30)) ? (302, failing, "") : (200, null, "")));
+        Preferences.Set("AppLanguage", "en");
+        Preferences.Set("LastUrl", server.Url);
+        Launch();
+        Until(() => !server.Requests.IsEmpty, "the page requested");
+        Phone.Tap("⚙️");
+        See("── SettingsPage");
+        Phone.Tap("CancelButton");
+        See("── MainPage");
+        release.Set();
+        Answer($"URL: {failing}", "Cancel");
+        See("WebView MainWebView: data:text/html");
+    }
+
     // A plain-HTTP server that answers whatever it is sent, a TLS handshake too, with 400 Bad Request.
     private int PlainHttpServer()
     {

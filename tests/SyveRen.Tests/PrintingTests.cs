@@ -5,6 +5,7 @@ using Microsoft.Maui.Storage;
 using SkiaSharp;
 using StandIn;
 using SyveRen.Services;
+using SyveRen.Utilities;
 using Xunit;
 
 namespace SyveRen.Tests;
@@ -41,6 +42,13 @@ public class PrintingTests : AppTest
         var rows = RasterRows(job);
         Assert.Equal(16, rows.Length);
         Assert.All(rows, row => Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0, 0 }, row));
+    }
+
+    [Fact]
+    public void ReceiptTextTagGivesOnlyItsDecodedBytes()
+    {
+        var tag = Convert.ToBase64String(new byte[] { 0x1B, 0x40 });
+        Assert.Equal(Encoding.Latin1.GetBytes("Olá \u001B@ fim"), EscPosHelper.ProcessReceiptText($"Olá <raw;{tag}> fim"));
     }
 
     [Fact]

@@ -140,7 +140,7 @@ namespace SyveRen.Utilities
                 return ms.ToArray();
 
             string pattern = @"<([^>]+)>";
-            var parts = Regex.Split(receiptText, "(" + pattern + ")");
+            var parts = Regex.Split(receiptText, "(<[^>]+>)");
 
             foreach (string part in parts)
             {
