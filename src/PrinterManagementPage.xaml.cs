@@ -275,7 +275,7 @@ public partial class PrinterManagementPage : ContentPage
                         var success = await PrintRetryService.PrintWithTimeout(async () => 
                         {
                             return await printer.PrintTestPageAsync();
-                        }, timeoutMs: 3000);
+                        }, timeoutMs: PrintRetryService.CONNECTION_TIMEOUT_MS);
                         
                         HideLoading();
                         

@@ -275,7 +275,7 @@ namespace SyveRen.Platforms.Android
                         return await PrinterService.PrintByName(printerName, text);
                     else
                         return await PrinterService.PrintToDefault(text);
-                }, timeoutMs: 3000);
+                }, timeoutMs: PrintRetryService.CONNECTION_TIMEOUT_MS);
 
                 return new
                 {
