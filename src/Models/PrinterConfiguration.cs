@@ -4,7 +4,6 @@ using SyveRen.Utilities;
 
 namespace SyveRen.Models
 {
-    #region PrinterConfiguration
     public class PrinterConfiguration
     {
         public string Id { get; set; } = Guid.NewGuid().ToString();
@@ -29,4 +28,3 @@ namespace SyveRen.Models
 
     }
 }
-#endregion
