@@ -129,7 +129,8 @@ namespace SyveRen.Utilities
                         if (x < width)
                         {
                             var pixel = bitmap.GetPixel(x, y);
-                            int brightness = (pixel.Red + pixel.Green + pixel.Blue) / 3;
+                            // As printed on white paper: a transparent pixel is white
+                            int brightness = ((pixel.Red + pixel.Green + pixel.Blue) / 3 * pixel.Alpha + 255 * (255 - pixel.Alpha)) / 255;
                             if (brightness < 128)
                             {
                                 b |= (byte)(0x80 >> bit);

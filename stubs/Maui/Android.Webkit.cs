@@ -92,13 +92,18 @@ namespace Android.Webkit
 
     internal class WebResourceRequest : IWebResourceRequest
     {
-        public WebResourceRequest(string url) => Url = Net.Uri.Parse(url);
+        public WebResourceRequest(string url, IDictionary<string, string> headers)
+        {
+            Url = Net.Uri.Parse(url);
+            RequestHeaders = new Dictionary<string, string>(headers);
+        }
 
         public Net.Uri? Url { get; }
 
         public bool IsForMainFrame => true;
 
-        public IDictionary<string, string>? RequestHeaders { get; } = new Dictionary<string, string>();
+        // As on Android, a copy: what a client writes here is not sent.
+        public IDictionary<string, string>? RequestHeaders { get; }
     }
 
     public class WebResourceError : Java.Lang.Object
@@ -183,12 +188,15 @@ namespace Android.Webkit
                 _interfaces.Remove(name);
         }
 
-        public void LoadUrl(string url)
+        public void LoadUrl(string url) => LoadUrl(url, new Dictionary<string, string>());
+
+        // The headers go with this navigation's requests.
+        public void LoadUrl(string url, IDictionary<string, string> additionalHttpHeaders)
         {
             if (_destroyed)
                 return;
             var navigation = Interlocked.Increment(ref _navigation);
-            Task.Run(() => Navigate(url, navigation));
+            Task.Run(() => Navigate(url, additionalHttpHeaders, navigation));
         }
 
         public void LoadData(string data, string? mimeType, string? encoding)
@@ -220,13 +228,13 @@ namespace Android.Webkit
 
         private bool IsCurrent(int navigation) => navigation == Volatile.Read(ref _navigation);
 
-        private async Task Navigate(string url, int navigation)
+        private async Task Navigate(string url, IDictionary<string, string> headers, int navigation)
         {
             var client = _client;
             client.OnPageStarted(this, url, null);
             while (IsCurrent(navigation))
             {
-                var request = new WebResourceRequest(url);
+                var request = new WebResourceRequest(url, headers);
                 client.ShouldInterceptRequest(this, request);
                 // This request's own client, so that the certificate errors it records are this request's.
                 var certificateErrors = SslPolicyErrors.None;
@@ -236,7 +244,7 @@ namespace Android.Webkit
                 {
                     try
                     {
-                        response = await Send(http, request);
+                        response = await Send(http, url, headers);
                     }
                     catch (HttpRequestException e) when (e.InnerException is AuthenticationException && certificateErrors != SslPolicyErrors.None)
                     {
@@ -246,7 +254,7 @@ namespace Android.Webkit
                         client.OnReceivedSslError(this, handler, new Net.Http.SslError(type, url));
                         if (!handler.Proceeded)
                             break;
-                        response = await Send(_httpAnyCertificate, request);
+                        response = await Send(_httpAnyCertificate, url, headers);
                     }
                 }
                 catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
@@ -274,10 +282,10 @@ namespace Android.Webkit
                 client.OnPageFinished(this, url);
         }
 
-        private async Task<HttpResponseMessage> Send(HttpClient http, IWebResourceRequest request)
+        private async Task<HttpResponseMessage> Send(HttpClient http, string url, IDictionary<string, string> headers)
         {
-            var message = new HttpRequestMessage(HttpMethod.Get, request.Url!.ToString());
-            foreach (var header in request.RequestHeaders!)
+            var message = new HttpRequestMessage(HttpMethod.Get, url);
+            foreach (var header in headers)
                 message.Headers.TryAddWithoutValidation(header.Key, header.Value);
             message.Headers.TryAddWithoutValidation("User-Agent", Settings.UserAgentString);
             return await http.SendAsync(message);

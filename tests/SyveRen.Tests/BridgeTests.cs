@@ -122,6 +122,7 @@ public class BridgeTests : AppTest
             const unknown = await api.processPackage({ PackType: 0, Content: 'hello' });
             console.log('unknown', unknown.success, unknown.message, unknown.content);
             console.log('unhandled', (await api.processPackage({ PackType: 1 })).error);
+            console.log('malformed', await api.processPackage({ PackType: 'SendToPrinter' }).then(() => 'resolved', e => 'rejected'));
             window.addEventListener('peltetor-response', e => { if (e.detail.id === 999) console.log('method', e.detail.result.error); });
             window.PeltetorBridge.postMessage(JSON.stringify({ id: 999, method: 'Foo', params: [] }));
             """);
@@ -129,6 +130,7 @@ public class BridgeTests : AppTest
         Assert.Equal("ping Pong", ConsoleLine("ping"));
         Assert.Equal("unknown false Unknown package type received hello", ConsoleLine("unknown"));
         Assert.Equal("unhandled Unknown PackType: SendToPort", ConsoleLine("unhandled"));
+        Assert.Equal("malformed rejected", ConsoleLine("malformed"));
         Assert.Equal("method Unknown method: Foo", ConsoleLine("method"));
     }
 }

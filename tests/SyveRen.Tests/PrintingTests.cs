@@ -31,7 +31,7 @@ public class PrintingTests : AppTest
         using var bitmap = new SKBitmap(64, 16);
         for (var x = 0; x < 64; x++)
             for (var y = 0; y < 16; y++)
-                bitmap.SetPixel(x, y, x < 32 ? SKColors.Black : SKColors.White);
+                bitmap.SetPixel(x, y, x < 32 ? SKColors.Black : x < 48 ? SKColors.White : SKColors.Transparent);
         var png = Convert.ToBase64String(bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         LaunchOnPage($"console.log('printed', (await window.PeltetorBrowserAPI.printText('Recibo nº 1\\n<{png}>\\nObrigado\\n')).success);");
         Assert.Equal("printed true", ConsoleLine("printed"));
@@ -75,8 +75,8 @@ public class PrintingTests : AppTest
             """);
         Until(() => Phone.Dialog != null, "the failure on a phone without Bluetooth");
         Phone.SetBluetooth(("BT-58", "AA:BB:CC:DD:EE:01", PrinterListener.FreePort()));
-        Answer("Não foi possível imprimir em ''", "Tentar Novamente");
-        Answer("Não foi possível imprimir em ''", "Cancelar");
+        Answer("Não foi possível imprimir em 'Default'", "Tentar Novamente");
+        Answer("Não foi possível imprimir em 'Default'", "Cancelar");
         Assert.Equal("result false 2", ConsoleLine("result"));
     }
 

@@ -27,6 +27,14 @@ namespace SyveRen.Platforms.Android
         private WebMessageBridge? _messageBridge;
         private CustomWebViewClient? _customWebViewClient;
 
+        // Sent with the pages the view loads: Android sends no header written into a request in ShouldInterceptRequest
+        private static readonly Dictionary<string, string> PeltetorHeaders = new()
+        {
+            ["X-PeltetorBrowser"] = "true",
+            ["X-PeltetorBrowser-Version"] = "1.0.0",
+            ["X-PeltetorBrowser-ClientType"] = "Android"
+        };
+
         protected override void ConnectHandler(global::Android.Webkit.WebView platformView)
         {
             base.ConnectHandler(platformView);
@@ -72,10 +80,13 @@ namespace SyveRen.Platforms.Android
             }
         }
 
-        // Mantém MapSource do WebViewHandler padrão
+        // Loads the URL as the default WebViewHandler's MapSource does, with the Peltetor headers
         public static new void MapSource(IWebViewHandler handler, IWebView webView)
         {
-            WebViewHandler.MapSource(handler, webView);
+            if (webView.Source is UrlWebViewSource { Url: { } url })
+                handler.PlatformView?.LoadUrl(url, PeltetorHeaders);
+            else
+                WebViewHandler.MapSource(handler, webView);
 
             // Garante que nosso WebViewClient customizado é mantido
             if (handler is MauiWebViewHandler customHandler)
@@ -162,7 +173,7 @@ namespace SyveRen.Platforms.Android
 
                 if (id >= 0)
                 {
-                    await SendResponseToWebView(id, new { error = ex.Message });
+                    await SendResponseToWebView(id, null, ex.Message);
                 }
             }
         }
@@ -202,11 +213,11 @@ namespace SyveRen.Platforms.Android
             return Array.Empty<string>();
         }
 
-        private async Task SendResponseToWebView(int id, object result)
+        private async Task SendResponseToWebView(int id, object? result, string? error = null)
         {
             try
             {
-                var responseJson = JsonSerializer.Serialize(new { id, result }, new JsonSerializerOptions
+                var responseJson = JsonSerializer.Serialize(new { id, result, error }, new JsonSerializerOptions
                 {
                     PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                 })
@@ -446,7 +457,7 @@ namespace SyveRen.Platforms.Android
                 if (string.IsNullOrEmpty(package.Content))
                     return new { success = false, error = "No content to print", packType = "SendToPrinter" };
 
-                var printerName = package.PrinterName ?? "Default";
+                var printerName = string.IsNullOrEmpty(package.PrinterName) ? "Default" : package.PrinterName;
                 int attemptCount = 0;
                 bool keepTrying = true;
 
@@ -474,7 +485,7 @@ namespace SyveRen.Platforms.Android
                         {
                             success = true,
                             packType = "SendToPrinter",
-                            printerUsed = package.PrinterName ?? "Default",
+                            printerUsed = printerName,
                             attempts = attemptCount,
                             message = "Printed successfully"
                         };
@@ -483,7 +494,7 @@ namespace SyveRen.Platforms.Android
                     Logger.Info($"[Print] ✗ Failed");
 
                     // Ask user if they want to retry
-                    bool wantsRetry = await AskUserToRetry(package.PrinterName ?? "Default");
+                    bool wantsRetry = await AskUserToRetry(printerName);
 
                     if (!wantsRetry)
                     {
@@ -492,7 +503,7 @@ namespace SyveRen.Platforms.Android
                         {
                             success = false,
                             packType = "SendToPrinter",
-                            printerUsed = package.PrinterName ?? "Default",
+                            printerUsed = printerName,
                             attempts = attemptCount,
                             message = "Print cancelled by user"
                         };
@@ -529,7 +540,7 @@ namespace SyveRen.Platforms.Android
                 if (string.IsNullOrEmpty(package.Content))
                     return new { success = false, error = "No RAW content", packType = "SendToPrinterRAW" };
 
-                var printerName = package.PrinterName ?? "Default";
+                var printerName = string.IsNullOrEmpty(package.PrinterName) ? "Default" : package.PrinterName;
                 int attemptCount = 0;
                 bool keepTrying = true;
 
@@ -565,7 +576,7 @@ namespace SyveRen.Platforms.Android
                     Logger.Info($"[PrintRAW] ✗ Failed");
 
                     // Ask user if they want to retry
-                    bool wantsRetry = await AskUserToRetry(package.PrinterName ?? "Default");
+                    bool wantsRetry = await AskUserToRetry(printerName);
 
                     if (!wantsRetry)
                     {
@@ -642,7 +653,7 @@ namespace SyveRen.Platforms.Android
                 if (string.IsNullOrEmpty(package.Content))
                     return new { success = false, error = "No content to print", packType = "PrintReport" };
 
-                var printerName = package.PrinterName ?? "Default";
+                var printerName = string.IsNullOrEmpty(package.PrinterName) ? "Default" : package.PrinterName;
                 int attemptCount = 0;
                 bool keepTrying = true;
 
@@ -670,7 +681,7 @@ namespace SyveRen.Platforms.Android
                         {
                             success = true,
                             packType = "PrintReport",
-                            printerUsed = package.PrinterName ?? "Default",
+                            printerUsed = printerName,
                             attempts = attemptCount,
                             message = "Printed successfully"
                         };
@@ -679,7 +690,7 @@ namespace SyveRen.Platforms.Android
                     Logger.Info($"[PrintReport] ✗ Failed");
 
                     // Ask user if they want to retry
-                    bool wantsRetry = await AskUserToRetry(package.PrinterName ?? "Default");
+                    bool wantsRetry = await AskUserToRetry(printerName);
 
                     if (!wantsRetry)
                     {
@@ -688,7 +699,7 @@ namespace SyveRen.Platforms.Android
                         {
                             success = false,
                             packType = "PrintReport",
-                            printerUsed = package.PrinterName ?? "Default",
+                            printerUsed = printerName,
                             attempts = attemptCount,
                             message = "Print cancelled by user"
                         };
@@ -956,6 +967,11 @@ namespace SyveRen.Platforms.Android
                             if (!success)
                                 allPagesSuccess = false;
                         }
+                        catch (Exception ex)
+                        {
+                            Logger.Error("PrintPDFOnAndroid page error: " + ex.Message);
+                            allPagesSuccess = false;
+                        }
                         finally
                         {
                             bitmap?.Dispose();
@@ -1031,7 +1047,7 @@ namespace SyveRen.Platforms.Android
 
                 Logger.Info($"[WebView] Redirect to: {url}");
 
-                view?.LoadUrl(url);
+                view?.LoadUrl(url, PeltetorHeaders);
                 return true;
             }
 

@@ -278,7 +278,7 @@ namespace SyveRen.Platforms.Android.Services
             {
                 using var client = new System.Net.Sockets.TcpClient();
                 client.ReceiveTimeout = 3000;
-                await client.ConnectAsync(_printerIp, _printerPort);
+                await client.ConnectAsync(_printerIp, _printerPort).WaitAsync(TimeSpan.FromMilliseconds(3000));
                 client.Close();
                 return true;
             }
@@ -442,8 +442,9 @@ namespace SyveRen.Platforms.Android.Services
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error($"Bluetooth scan error: {ex.Message}");
             }
 
             return devices.OrderBy(d => d.Name).ToList();
