@@ -1095,9 +1095,8 @@ namespace SyveRen.Platforms.Android
             {
                 if (request?.RequestHeaders != null)
                 {
-                    request.RequestHeaders["X-PeltetorBrowser"] = "true";
-                    request.RequestHeaders["X-PeltetorBrowser-Version"] = "1.0.0";
-                    request.RequestHeaders["X-PeltetorBrowser-ClientType"] = "Android";
+                    foreach (var header in PeltetorHeaders)
+                        request.RequestHeaders[header.Key] = header.Value;
                 }
 
                 return base.ShouldInterceptRequest(view, request);
